@@ -1,0 +1,1 @@
+public enum PlayerMode { Gameplay, Cutscene, Minigame, Paused }
