@@ -138,7 +138,7 @@ public sealed class MeteorShower : MonoBehaviour
 
     void ShakeOnImpact(Vector3 impact, float sizeMultiplier)
     {
-        if(player == null || headBob == null || playerModes == null || playerModes.Mode != PlayerMode.FirstPerson) return;
+        if(player == null || headBob == null || playerModes == null || playerModes.Mode != PlayerMode.Gameplay) return;
         if(player.IsInsideBase || player.IsInsideCave) return;
         if(impactShakeRadius <= 0f) return;
         if(Cursor.lockState != CursorLockMode.Locked || !Application.isFocused) return;

@@ -69,7 +69,7 @@ public sealed class PlayerWakeUp : MonoBehaviour
         }
 
         if (!PlayerModeController.TryEnter(this, this, PlayerMode.Cutscene,
-            out var session, blockInventory: true))
+            out var session, hideHud: true))
         {
             HasFinished = true;
             yield break;
@@ -80,11 +80,11 @@ public sealed class PlayerWakeUp : MonoBehaviour
         {
             session.Body.position = startPoint.position;
             controller.SetSpawnPosition(startPoint.position);
-            controller.SetLookDirection(startPoint.rotation, save: false);
+            controller.SetLookDirection(startPoint.rotation, usePitch: false);
         }
         else
         {
-            controller.SetLookDirection(session.Body.rotation, save: false);
+            controller.SetLookDirection(session.Body.rotation, usePitch: false);
         }
 
         var forward = camera.transform.rotation;

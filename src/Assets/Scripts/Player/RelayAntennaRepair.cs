@@ -61,7 +61,7 @@ public sealed class RelayAntennaRepair : MonoBehaviour
             actorProgress.IsAntennaRepaired)
             return;
         if (!PlayerModeController.TryEnter(actor, this, PlayerMode.Cutscene,
-            out session, blockInventory: true))
+            out session, hideHud: true))
             return;
         progress = actorProgress;
         ApplyState();

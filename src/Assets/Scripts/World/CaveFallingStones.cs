@@ -56,7 +56,7 @@ public sealed class CaveFallingStones : MonoBehaviour
         if (player == null) return;
         PlayerModeController mode =
             player.GetComponent<PlayerModeController>();
-        if (mode != null && mode.Mode != PlayerMode.FirstPerson) return;
+        if (mode != null && mode.Mode != PlayerMode.Gameplay) return;
         triggered = true;
         StartCoroutine(DropStones());
     }

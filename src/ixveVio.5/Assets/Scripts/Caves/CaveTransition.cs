@@ -97,7 +97,7 @@ public sealed class CaveTransition : MonoBehaviour
     {
         PlayerModeController.Session session;
         if (!PlayerModeController.TryEnter(player, this, PlayerMode.Cutscene, out session,
-            allowRestart: true))
+            hideHud: true))
             yield break;
         transitioning = true;
         yield return Fade(0f, 1f);

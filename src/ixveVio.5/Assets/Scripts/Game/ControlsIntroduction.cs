@@ -64,7 +64,7 @@ public sealed class ControlsIntroduction : MonoBehaviour
         while (session == null)
         {
             if (Application.isFocused && Time.timeScale > 0f &&
-                PlayerModeController.TryEnter(this, this, PlayerMode.Paused, out session, allowRestart: true))
+                PlayerModeController.TryEnter(this, this, PlayerMode.Paused, out session, hideHud: true))
                 break;
             yield return null;
         }
@@ -119,7 +119,7 @@ public sealed class ControlsIntroduction : MonoBehaviour
         while (session == null)
         {
             if (Application.isFocused && Time.timeScale > 0f &&
-                PlayerModeController.TryEnter(this, this, PlayerMode.Paused, out session, allowRestart: true))
+                PlayerModeController.TryEnter(this, this, PlayerMode.Paused, out session, hideHud: true))
                 break;
             yield return null;
         }
