@@ -429,8 +429,10 @@ namespace UnityEngine
             return false;
         }
 
-        // Pushes the body's solid colliders out of every other solid collider, shallowest overlap first,
-        // testing again after each push; returns the velocity without its parts into the pushes.
+        // Pushes the body's solid colliders out of every other solid collider, one overlap at a time (face
+        // contacts first, then the shallowest) and testing again after each push, so that a body resting on
+        // a top face is not pushed sideways by the side faces at its edge; returns the velocity without its
+        // parts into the pushes.
         private static Vector3 PushOut(Rigidbody body, Vector3 v)
         {
             Vector3 before = v;
@@ -438,6 +440,7 @@ namespace UnityEngine
             {
                 float bestDepth = float.PositiveInfinity;
                 Vector3 bestNormal = Vector3.zero;
+                bool bestFace = false;
                 Entry bestOwn = null, bestOther = null;
                 foreach (int i in s_Own)
                 {
@@ -453,19 +456,13 @@ namespace UnityEngine
                             continue;
                         if (s_Ignored.Count > 0 && s_Ignored.Contains(new ColliderPair(own.collider, other.collider)))
                             continue;
-                        float depth;
-                        Vector3 normal;
-                        if (other.shape != null)
-                        {
-                            if (!other.shape.Shallowest(center, extents, Margin, out depth, out normal))
-                                continue;
-                        }
-                        else if (!PhysicsGeometry.MinimumSeparation(own.bounds, other.bounds, Margin, out normal, out depth))
+                        if (!Contact(own, other, out float depth, out Vector3 normal, out bool face))
                             continue;
-                        if (depth < bestDepth)
+                        if (bestOwn == null || face && !bestFace || face == bestFace && depth < bestDepth)
                         {
                             bestDepth = depth;
                             bestNormal = normal;
+                            bestFace = face;
                             bestOwn = own;
                             bestOther = other;
                         }
@@ -478,11 +475,7 @@ namespace UnityEngine
                     break;
                 body.transform.position += push;
                 foreach (int i in s_Own)
-                {
-                    Bounds moved = s_Entries[i].bounds;
-                    moved.center += push;
-                    s_Entries[i].bounds = moved;
-                }
+                    s_Entries[i].Shift(push);
                 float into = Vector3.Dot(v, bestNormal);
                 if (into < 0f)
                     v -= bestNormal * into;
@@ -492,6 +485,29 @@ namespace UnityEngine
                         bestOther.body != null ? bestOther.body.linearVelocity : Vector3.zero);
             }
             return v;
+        }
+
+        // How far and along which normal the body's collider must move out of the other: a sphere or capsule
+        // by its rounded shape against mesh triangles and boxes, anything else by its bounds (against a mesh:
+        // the depth of the bounds behind each triangle's plane). Face contacts go before edge contacts.
+        private static bool Contact(Entry own, Entry other, out float depth, out Vector3 normal, out bool face)
+        {
+            face = true;
+            if (other.shape != null)
+            {
+                if (own.round)
+                    return other.shape.RoundShallowest(own.p0, own.p1, own.radius, Margin, out depth, out normal, out face);
+                return other.shape.Shallowest(own.bounds.center, own.bounds.extents, Margin, out depth, out normal);
+            }
+            if (own.round && other.collider is BoxCollider box)
+            {
+                if (box.RoundContact(own.p0, own.p1, own.radius, Margin, out depth, out normal, out face, out bool inside))
+                    return true;
+                if (!inside)
+                    return false;
+                face = true;
+            }
+            return PhysicsGeometry.MinimumSeparation(own.bounds, other.bounds, Margin, out normal, out depth);
         }
 
         // Contacts that began this step send OnCollisionEnter to both sides; a pair still touching stays in contact.
@@ -608,11 +624,24 @@ namespace UnityEngine
             internal MeshCollider mesh;
             internal Bounds bounds;
             internal bool trigger;
+            internal bool round;
+            internal Vector3 p0, p1;
+            internal float radius;
 
             internal void Refresh()
             {
                 bounds = collider.ComputeBounds();
                 shape = mesh != null ? mesh.Shape : null;
+                round = body is not null && collider.RoundShape(out p0, out p1, out radius);
+            }
+
+            internal void Shift(Vector3 offset)
+            {
+                Bounds moved = bounds;
+                moved.center += offset;
+                bounds = moved;
+                p0 += offset;
+                p1 += offset;
             }
 
             internal void Clear()
