@@ -17,7 +17,7 @@ using UnityEngine.SceneManagement;
 public static class Program
 {
     static SuitHUD hud;
-    static string[] shown = new string[6];
+    static readonly string[] shown = { "", "", "", "", "", "" };
     static readonly string[] labels = { "message", "action", "focus", "carried", "energy", "oxygen" };
 
     public static void Main()
@@ -112,7 +112,8 @@ public static class Program
     static void Report()
     {
         Vector3 position = hud.transform.position;
-        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "  energy {0}, oxygen {1}, position ({2:0.0}, {3:0.0}, {4:0.0})",
-            shown[4], shown[5], position.x, position.y, position.z));
+        Console.WriteLine("  energy " + shown[4] + ", oxygen " + shown[5] + ", position (" + Metres(position.x) + ", " + Metres(position.y) + ", " + Metres(position.z) + ")");
     }
+
+    static string Metres(float value) => (Mathf.Abs(value) < 0.05f ? 0f : value).ToString("0.0", CultureInfo.InvariantCulture);
 }
