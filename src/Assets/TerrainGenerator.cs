@@ -166,6 +166,55 @@ public sealed class TerrainGenerator : MonoBehaviour
 
     void OnValidate() => ValidateSettings();
 
+    [ContextMenu("Сгенерировать ландшафт")]
+    public void Generate()
+    {
+        // Прежний результат удаляется сразу, чтобы генерация работала и из инспектора.
+        if (generatedRoot)
+            DestroyImmediate(generatedRoot.gameObject);
+        int[,] heights = BuildHeightMap();
+        generatedRoot = new GameObject("GeneratedRoot").transform;
+        generatedRoot.SetParent(transform, false);
+        Material material = terrainMaterial ? terrainMaterial : new Material(Shader.Find("Universal Render Pipeline/Lit")) { color = Color.gray };
+        // Карта центрирована на объекте генератора.
+        Vector3 corner = new Vector3(-width * cellSize * .5f, 0, -length * cellSize * .5f);
+        for (int z = 0; z < length; z += chunkSize)
+        for (int x = 0; x < width; x += chunkSize)
+        {
+            Mesh mesh = BuildChunk(heights, x, z);
+            if (mesh == null)
+                continue;
+            GameObject chunk = new GameObject(mesh.name, typeof(MeshFilter), typeof(MeshRenderer));
+            chunk.transform.SetParent(generatedRoot, false);
+            chunk.transform.localPosition = corner + new Vector3(x * cellSize, 0, z * cellSize);
+            chunk.GetComponent<MeshFilter>().sharedMesh = mesh;
+            chunk.GetComponent<MeshRenderer>().sharedMaterial = material;
+            if (createColliders)
+                chunk.AddComponent<MeshCollider>().sharedMesh = mesh;
+        }
+        if (!enclosingCrater || !boundaryColliders)
+            return;
+        // Кольцо стенок снаружи гребня вала (полная высота на .94 радиуса), внахлёст без щелей:
+        // от земли до запаса над высшей точкой.
+        int highest = 0;
+        foreach (int height in heights)
+            highest = Mathf.Max(highest, height);
+        float wallHeight = highest * stepHeight + boundaryHeadroom;
+        const int segments = 48;
+        for (int i = 0; i < segments; i++)
+        {
+            Vector3 from = Crest(i * Mathf.PI * 2 / segments), to = Crest((i + 1) * Mathf.PI * 2 / segments);
+            BoxCollider wall = new GameObject("Граница", typeof(BoxCollider)).GetComponent<BoxCollider>();
+            wall.transform.SetParent(generatedRoot, false);
+            wall.transform.localPosition = (from + to) * .5f;
+            wall.transform.localRotation = Quaternion.LookRotation(to - from);
+            wall.size = new Vector3(cellSize, wallHeight, Vector3.Distance(from, to) + cellSize);
+            wall.center = new Vector3(-cellSize * .5f, wallHeight * .5f, 0);
+        }
+    }
+
+    Vector3 Crest(float angle) => new Vector3(Mathf.Sin(angle) * width, 0, Mathf.Cos(angle) * length) * (cellSize * .47f);
+
     public int[,] BuildHeightMap()
     {
         ValidateSettings();
