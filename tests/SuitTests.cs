@@ -25,6 +25,7 @@ public class SuitTests : GameTest
         Host.Run(1f);
         before = suit.oxygen.Current;
         Tap(Key.Space);
+        Host.Run(0.1f);
         Assert.InRange(before - suit.oxygen.Current, 2f, 2.1f);
 
         Host.Run(5f);
