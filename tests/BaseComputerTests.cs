@@ -1,4 +1,3 @@
-using Func = System.Func<bool>;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -20,7 +19,7 @@ public class BaseComputerTests : GameTest
         computer.transform.root.gameObject.SetActive(true);
 
         Tap(Key.E);
-        Assert.True(Until(() => computer.IsOpen, 2f));
+        Until(() => computer.IsOpen, 2f);
         Assert.True(pages[0].activeSelf);
         Assert.False(pages[1].activeSelf);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
@@ -33,7 +32,7 @@ public class BaseComputerTests : GameTest
         Assert.Equal("ОБОРУДОВАНИЕ БАЗЫ", computer.pages[3].GetComponentInChildren<TMP_Text>().text);
 
         Tap(Key.Escape);
-        Assert.True(Until(() => !computer.IsBusy, 2f));
+        Until(() => !computer.IsBusy, 2f);
         Assert.False(computer.computerCanvas.activeSelf);
         Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 0f), camera.localPosition) < 1e-4f);
         Assert.Equal(0f, camera.forward.x, 3);
@@ -42,10 +41,10 @@ public class BaseComputerTests : GameTest
 
         Host.Run(0.5f);
         Tap(Key.E);
-        Assert.True(Until(() => computer.IsOpen, 2f));
+        Until(() => computer.IsOpen, 2f);
         computer.StartCoroutine(computer.ShutDown());
         Assert.False(computer.IsOpen);
-        Assert.True(Until(() => !computer.IsBusy, 2f));
+        Until(() => !computer.IsBusy, 2f);
         Host.Run(0.5f);
         Tap(Key.E);
         Assert.Equal("Компьютер обесточен", player.GetComponent<PlayerInteraction>().Message);
@@ -83,11 +82,11 @@ public class BaseComputerTests : GameTest
         computer.transform.root.gameObject.SetActive(true);
 
         Tap(Key.E);
-        Assert.True(Until(() => computer.IsOpen, 2f));
+        Until(() => computer.IsOpen, 2f);
         Assert.Equal("КАНАЛ НЕ ПРОВЕРЕН", comms.resultText.text);
         comms.CallCrew();
         Assert.Equal("ПОПЫТКА СОЕДИНЕНИЯ", comms.resultText.text);
-        Assert.True(Until(() => comms.resultText.text == "СОЕДИНЕНИЕ НЕ УСТАНОВЛЕНО", 1f));
+        Until(() => comms.resultText.text == "СОЕДИНЕНИЕ НЕ УСТАНОВЛЕНО", 1f);
         Assert.EndsWith("Радиомодуль - замена\nПлата управления - замена", comms.detailText.text);
         comms.ShowSources();
         Assert.True(pages[1].activeSelf && comms.sourcesPanel.activeSelf);
@@ -95,26 +94,26 @@ public class BaseComputerTests : GameTest
         computer.ShowPage(0);
         comms.ShowConnection();
         Tap(Key.Escape);
-        Assert.True(Until(() => !computer.IsBusy, 2f));
+        Until(() => !computer.IsBusy, 2f);
 
         progress.TakeMainBlock();
         progress.InstallMainBlock();
         Host.Run(0.5f);
         Tap(Key.E);
-        Assert.True(Until(() => computer.IsOpen, 2f));
+        Until(() => computer.IsOpen, 2f);
         Assert.Equal("ПЕРЕДАЮЩИЙ УЗЕЛ ВОССТАНОВЛЕН", comms.resultText.text);
         comms.CallCrew();
-        Assert.True(Until(() => comms.resultText.text == "СОЕДИНЕНИЕ УСТАНОВЛЕНО", 1f));
+        Until(() => comms.resultText.text == "СОЕДИНЕНИЕ УСТАНОВЛЕНО", 1f);
         Host.Run(1f);
         Assert.Null(Line());
         Assert.True(computer.IsOpen);
 
         Tap(Key.Escape);
-        Assert.True(Until(() => Line() == "Экипаж: База, мы вас слышим.", 2f));
+        Until(() => Line() == "Экипаж: База, мы вас слышим.", 2f);
         Assert.False(progress.RescueRequested);
         Assert.False(player.GetComponent<FirstPersonController>().enabled);
-        Assert.True(Until(() => Line() == "Спускаем модуль.", 2f));
-        Assert.True(Until(() => progress.RescueRequested, 2f));
+        Until(() => Line() == "Спускаем модуль.", 2f);
+        Until(() => progress.RescueRequested, 2f);
         Assert.Null(Line());
         Host.Frame();
         Assert.Equal("Дождаться модуля снаружи", player.GetComponent<SuitHUD>().messageLabel.text);
@@ -140,15 +139,15 @@ public class BaseComputerTests : GameTest
         workshop.blockVisual = Ahead(root, "Блок радиосвязи", workshop.CollectBlock).gameObject;
         root.SetActive(true);
 
-        Assert.True(Until(() => Line() == "Надеюсь инструменты помогут собрать блок.", 3f));
-        Assert.True(Until(() => player.GetComponent<FirstPersonController>().enabled, 6f));
+        Until(() => Line() == "Надеюсь инструменты помогут собрать блок.", 3f);
+        Until(() => player.GetComponent<FirstPersonController>().enabled, 6f);
         Assert.Null(Line());
         Host.Run(0.5f);
 
         Tap(Key.E);
-        Assert.True(Until(() => Darkness() == 1f, 1f));
+        Until(() => Blackout() == 1f, 1f);
         Assert.True(workshop.toolsVisual.activeSelf);
-        Assert.True(Until(() => interaction.Message == "Блок собран. Нужно взять его.", 3f));
+        Until(() => interaction.Message == "Блок собран. Нужно взять его.", 3f);
         Assert.False(workshop.toolsVisual.activeSelf);
         Assert.True(workshop.blockVisual.activeSelf);
         Assert.Null(Line());
@@ -179,11 +178,11 @@ public class BaseComputerTests : GameTest
         progress.TakeMainBlock();
         Host.Frame();
         Tap(Key.E);
-        Assert.True(Until(() => Darkness() == 1f, 1f));
-        Assert.True(Until(() => interaction.Message == "Антенна восстановлена", 3f));
+        Until(() => Blackout() == 1f, 1f);
+        Until(() => interaction.Message == "Антенна восстановлена", 3f);
         Host.Frame();
         Assert.Equal("Антенна восстановлена", player.GetComponent<SuitHUD>().messageLabel.text);
-        Assert.Equal(0f, Darkness());
+        Assert.Equal(0f, Blackout());
         Assert.False(repair.brokenVisual.activeSelf);
         Assert.True(repair.repairedVisual.activeSelf);
         Assert.True(progress.IsAntennaRepaired);
@@ -221,20 +220,20 @@ public class BaseComputerTests : GameTest
         Tap(Key.E);
         Assert.True(ending.IsPlaying);
         Assert.True(ending.endingCanvas.activeSelf);
-        Assert.True(Until(() => ending.lander.gameObject.activeSelf, 5f));
+        Until(() => ending.lander.gameObject.activeSelf, 5f);
         Assert.Equal(1.2f, camera.position.y, 3);
         Assert.Equal(1f, camera.position.z, 3);
-        Assert.True(Until(() => ending.credits.alpha == 1f, 5f));
+        Until(() => ending.credits.alpha == 1f, 5f);
         Assert.Equal(ending.approachEnd.position, ending.lander.position);
         Assert.Equal(1f, ending.screenFade.color.a);
         TextMeshProUGUI hint = ending.endingCanvas.GetComponentInChildren<TextMeshProUGUI>();
         Assert.Equal("[ ESC ] — ПРОПУСТИТЬ", hint.text);
-        Assert.True(Until(() => hint.GetComponent<CanvasGroup>().alpha == 1f, 5f));
+        Until(() => hint.GetComponent<CanvasGroup>().alpha == 1f, 5f);
         Host.Run(1f);
         Assert.NotEqual("MainMenu", SceneManager.GetActiveScene().name);
 
         Tap(Key.Escape);
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "MainMenu", 2f));
+        Until(() => SceneManager.GetActiveScene().name == "MainMenu", 2f);
         Host.Frame();
         Assert.False(player);
         Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Меню");
@@ -321,20 +320,4 @@ public class BaseComputerTests : GameTest
         return item;
     }
 
-    /// <summary>Runs frames until the condition holds or the time is up.</summary>
-    static bool Until(Func condition, float seconds)
-    {
-        for (float time = 0f; time < seconds; time += 1f / 60f)
-        {
-            if (condition()) return true;
-            Host.Frame();
-        }
-        return condition();
-    }
-
-    /// <summary>The cutscene line shown over the screen, or null.</summary>
-    static string Line() => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None)
-        .FirstOrDefault(text => text.name == "Текст реплики")?.text;
-
-    static float Darkness() => GUI.drawCalls.Select(call => call.color.a).DefaultIfEmpty(0f).Max();
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -246,38 +245,6 @@ public class BaseTests : GameTest
         return hint;
     }
 
-    static void Hold(Key key, float seconds)
-    {
-        Host.Press(key);
-        Host.Run(seconds);
-        Host.Release(key);
-        Host.Frame();
-    }
-
-    /// <summary>Moves the mouse a little each frame until the view points at the given point.</summary>
-    static void Aim(Vector3 point)
-    {
-        var controller = Object.FindFirstObjectByType<FirstPersonController>();
-        Transform view = controller.playerCamera.transform;
-        for (int frame = 0; frame < 600; frame++)
-        {
-            Vector3 wanted = Quaternion.LookRotation(point - view.position).eulerAngles;
-            float turn = Mathf.DeltaAngle(view.eulerAngles.y, wanted.y), tilt = Mathf.DeltaAngle(view.eulerAngles.x, wanted.x);
-            if (Mathf.Abs(turn) < 0.3f && Mathf.Abs(tilt) < 0.3f) break;
-            Host.MoveMouse(new Vector2(Mathf.Clamp(turn, -2f, 2f), -Mathf.Clamp(tilt, -2f, 2f)) / controller.mouseSensitivity);
-            Host.Frame();
-        }
-        Host.Frame();
-    }
-
-    /// <summary>The cutscene line on the overlay's canvas, or null while none shows.</summary>
-    static string Line()
-    {
-        foreach (var text in Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None))
-            if (text.transform.parent.name == "Реплика катсцены" && text.transform.parent.GetComponent<Canvas>() != null) return text.text;
-        return null;
-    }
-
     /// <summary>Runs frames, listing the cutscene lines in the order they showed.</summary>
     static List<string> Watch(float seconds)
     {
@@ -291,7 +258,4 @@ public class BaseTests : GameTest
         return lines;
     }
 
-    static AudioSource Source(string name, string clip = null) =>
-        System.Array.Find(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None),
-            s => s.name == name && (clip == null || s.clip != null && s.clip.name == clip));
 }

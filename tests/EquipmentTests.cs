@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -10,18 +9,6 @@ using Xunit;
 public class EquipmentTests : GameTest
 {
     const string F = "<color=#83C6BE>[F]</color>", E = "<color=#83C6BE>[E]</color>";
-
-    /// <summary>Turns the view at a point with the mouse, as the player does.</summary>
-    static void Look(GameObject player, Vector3 target)
-    {
-        Transform eye = player.GetComponentInChildren<Camera>().transform;
-        Vector3 d = target - eye.position;
-        float yaw = Mathf.DeltaAngle(eye.eulerAngles.y, Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg);
-        float pitch = Mathf.DeltaAngle(eye.eulerAngles.x, -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg);
-        Host.MoveMouse(new Vector2(yaw, -pitch) / player.GetComponent<FirstPersonController>().mouseSensitivity);
-        Host.Frame();
-        Host.Frame();
-    }
 
     /// <summary>An artifact stone lying on the ground, wired as the level wires it.</summary>
     static ArtifactStone Stone(ArtifactKind kind, string reply, Vector3 position)
@@ -191,13 +178,13 @@ public class EquipmentTests : GameTest
         Host.Run(5f);
         Assert.True(player.GetComponent<FirstPersonController>().IsGrounded);
 
-        Look(player, new Vector3(-1.4f, 1.6f, 0f));
+        Aim(new Vector3(-1.4f, 1.6f, 0f));
         Tap(Key.E);
         Assert.Equal("Сними ранец перед входом в базу — клавиша G", interaction.Message);
         Tap(Key.G);
         Assert.Equal("Перед игроком нет места для ранца", interaction.Message);
 
-        Look(player, new Vector3(3f, 1.6f, 0f));
+        Aim(new Vector3(3f, 1.6f, 0f));
         Tap(Key.G);
         Host.Run(0.6f);
         Assert.Null(interaction.EquippedPack);
@@ -215,7 +202,7 @@ public class EquipmentTests : GameTest
         var hud = player.GetComponent<SuitHUD>();
         ArtifactStone stone = Stone(ArtifactKind.Earth, "Похоже на кусочек Земли", new Vector3(0f, 0.125f, 1.2f));
         Host.Run(0.5f);
-        Look(player, stone.transform.position);
+        Aim(stone.transform.position);
         Assert.Equal(E + " ВЗЯТЬ", hud.actionLabel.text);
 
         Tap(Key.E);
@@ -255,13 +242,13 @@ public class EquipmentTests : GameTest
         Host.Run(0.5f);
         Assert.All(box.displayedStones, s => Assert.False(s.gameObject.activeSelf));
 
-        Look(player, boxItem.transform.position);
+        Aim(boxItem.transform.position);
         Tap(Key.E);
         Assert.Equal(box.introduction, interaction.Message);
-        Look(player, cave.transform.position);
+        Aim(cave.transform.position);
         Tap(Key.E);
         Assert.Equal("Камень из пещеры", interaction.Message);
-        Look(player, boxItem.transform.position);
+        Aim(boxItem.transform.position);
         Tap(Key.E);
         Assert.Equal(box.completedMessage, interaction.Message);
         Assert.All(box.displayedStones, s => Assert.True(s.gameObject.activeSelf));
@@ -295,12 +282,12 @@ public class EquipmentTests : GameTest
         Host.Run(2.4f);
         Assert.True(Vector3.Angle(view.transform.forward, hint.lookAt.position - view.transform.position) < 1f);
         Assert.Equal(51f, view.fieldOfView, 3);
-        Assert.Equal(hint.message, Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "Текст реплики").text);
+        Assert.Equal(hint.message, Line());
 
         Host.Run(4f);
         Assert.Equal(PlayerMode.Gameplay, modes.Mode);
         Assert.Equal(60f, view.fieldOfView);
-        Assert.DoesNotContain(Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None), t => t.name == "Текст реплики");
+        Assert.Null(Line());
         Vector3 toPoint = hint.lookAt.position - player.transform.position;
         Assert.True(Vector3.Angle(player.transform.forward, new Vector3(toPoint.x, 0f, toPoint.z)) < 1f);
         Host.Run(1f);

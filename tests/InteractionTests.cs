@@ -17,20 +17,6 @@ public class InteractionTests : GameTest
         return item;
     }
 
-    // Turns the view onto the point with the mouse; the camera turns in LateUpdate, focus follows next frame.
-    static void Aim(GameObject player, Vector3 target)
-    {
-        var controller = player.GetComponent<FirstPersonController>();
-        Transform eye = controller.playerCamera.transform;
-        Vector3 d = target - eye.position;
-        float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-        float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-        Host.MoveMouse(new Vector2(Mathf.DeltaAngle(eye.eulerAngles.y, yaw),
-            -Mathf.DeltaAngle(eye.eulerAngles.x, pitch)) / controller.mouseSensitivity);
-        Host.Frame();
-        Host.Frame();
-    }
-
     [Fact]
     public void FocusCarryDropThrowAndActivate()
     {
@@ -39,7 +25,7 @@ public class InteractionTests : GameTest
         var hud = player.GetComponent<SuitHUD>();
         Transform eye = player.GetComponent<FirstPersonController>().playerCamera.transform;
         Interactable item = Loose("Ящик", new Vector3(0f, 0.2f, 2f), 2f);
-        Aim(player, item.transform.position);
+        Aim(item.transform.position);
         Assert.Same(item, interaction.FocusedItem);
         Assert.Equal("ЯЩИК", hud.focusLabel.text);
         Assert.Contains("ВЗЯТЬ", hud.actionLabel.text);
@@ -57,10 +43,10 @@ public class InteractionTests : GameTest
         Assert.True(item.Body.linearVelocity.magnitude < 0.01f);
         Assert.False(Physics.GetIgnoreCollision(item.GetComponent<Collider>(), player.GetComponent<Collider>()));
 
-        Aim(player, item.transform.position);
+        Aim(item.transform.position);
         Tap(Key.F);
         Assert.Same(item, interaction.HeldItem);
-        Aim(player, eye.position + Vector3.forward);
+        Aim(eye.position + Vector3.forward);
         Host.Run(1f);
         float before = item.transform.position.z;
         Host.PressMouse();
@@ -78,7 +64,7 @@ public class InteractionTests : GameTest
         int activations = 0;
         button.onActivate.AddListener(actor => activations++);
         panel.SetActive(true);
-        Aim(player, button.transform.position);
+        Aim(button.transform.position);
         Assert.Same(button, interaction.FocusedItem);
         float energy = interaction.Resources.energy.Current;
         Tap(Key.E);
@@ -98,12 +84,12 @@ public class InteractionTests : GameTest
         var interaction = player.GetComponent<PlayerInteraction>();
         var controller = player.GetComponent<FirstPersonController>();
         Interactable boulder = Loose("Валун", new Vector3(0f, 0.2f, 2f), 70f);
-        Aim(player, boulder.transform.position);
+        Aim(boulder.transform.position);
         Tap(Key.F);
         Assert.Null(interaction.HeldItem);
         Assert.Equal("Слишком тяжело", interaction.Message);
         Interactable canister = Loose("Канистра", new Vector3(1f, 0.2f, 2f), 30f);
-        Aim(player, canister.transform.position);
+        Aim(canister.transform.position);
         Tap(Key.F);
         Assert.Same(canister, interaction.HeldItem);
 
@@ -142,13 +128,13 @@ public class InteractionTests : GameTest
 
         suit.energy.Set(20f);
         suit.oxygen.Set(30f);
-        Aim(player, station.transform.position);
+        Aim(station.transform.position);
         Tap(Key.E);
         Assert.Equal(100f, suit.energy.Current);
         Assert.InRange(suit.oxygen.Current, 99.9f, 100f);
         Assert.Equal("Запасы скафандра пополнены", interaction.Message);
 
-        Aim(player, cell.transform.position);
+        Aim(cell.transform.position);
         Tap(Key.E);
         Assert.Equal("Запас уже полный", interaction.Message);
         Assert.Equal(25f, pickup.amount);

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 public class MenuTests : GameTest
@@ -77,6 +76,4 @@ public class MenuTests : GameTest
         Assert.Equal("beep", Source("SoundManager_2D").lastOneShot.name);
     }
 
-    static AudioSource Source(string name) =>
-        System.Array.Find(Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None), s => s.name == name);
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -171,8 +170,6 @@ public class SatelliteTests : GameTest
     public void MemoryPlaysItsDialogueAndTheRecordClosesAfterTheWin()
     {
         BuildRange(Vector3.zero);
-        string Line() => Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
-            .FirstOrDefault(t => t.name == "Текст реплики")?.text;
         Turn(-90f);
         Tap(Key.E);
         Host.Run(1.6f);

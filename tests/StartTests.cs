@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
@@ -82,16 +81,6 @@ public class StartTests : GameTest, IDisposable
     static T Get<T>(object target, string field) =>
         (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
-    /// <summary>Runs frames until the condition holds, at most the given seconds.</summary>
-    static void Until(Func<bool> condition, float seconds)
-    {
-        for (float t = 0f; !condition(); t += 1f / 60f)
-        {
-            Assert.True(t < seconds, "timed out");
-            Host.Frame();
-        }
-    }
-
     static void Load(string scene)
     {
         SceneManager.LoadScene(scene);
@@ -99,8 +88,6 @@ public class StartTests : GameTest, IDisposable
     }
 
     static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
-
-    static float Blackout() => GUI.drawCalls.Select(call => call.color.a).DefaultIfEmpty(0f).Max();
 
     [Fact]
     public void MainMenuStartsWhenTheLevelIsBuiltShowsVideoAndFadesIntoTheLevel()

@@ -41,11 +41,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        internal KeyControl(Key key) => keyCode = key;
-        public Key keyCode { get; }
-    }
+    public sealed class KeyControl : ButtonControl { }
 
     public sealed class Vector2Control
     {
@@ -63,7 +59,7 @@ namespace UnityEngine.InputSystem
 
         Keyboard()
         {
-            foreach (Key key in Enum.GetValues(typeof(Key))) keys[key] = new KeyControl(key);
+            foreach (Key key in Enum.GetValues(typeof(Key))) keys[key] = new KeyControl();
         }
 
         public static Keyboard current { get; } = new Keyboard();

@@ -59,26 +59,15 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     // What OnCollisionEnter receives: the other side of the contact.
     public class Collision
     {
-        internal Collision(Collider other, Rigidbody otherBody, Vector3 relativeVelocity)
-        {
-            collider = other;
-            rigidbody = otherBody;
-            transform = other.transform;
-            gameObject = other.gameObject;
-            this.relativeVelocity = relativeVelocity;
-        }
+        internal Collision(Collider other) => collider = other;
 
         public Collider collider { get; }
-        public Rigidbody rigidbody { get; }
-        public Transform transform { get; }
-        public GameObject gameObject { get; }
-        public Vector3 relativeVelocity { get; }
+        public Transform transform => collider.transform;
     }
 
     public static class Physics
@@ -435,7 +424,6 @@ namespace UnityEngine
         // parts into the pushes.
         private static Vector3 PushOut(Rigidbody body, Vector3 v)
         {
-            Vector3 before = v;
             for (int iteration = 0; iteration < PushIterations; iteration++)
             {
                 float bestDepth = float.PositiveInfinity;
@@ -481,8 +469,7 @@ namespace UnityEngine
                     v -= bestNormal * into;
                 ColliderPair pair = new ColliderPair(bestOwn.collider, bestOther.collider);
                 if (!s_ContactsNow.ContainsKey(pair))
-                    s_ContactsNow[pair] = new PairRecord(bestOwn.collider, bestOther.collider, body, bestOther.body, before,
-                        bestOther.body != null ? bestOther.body.linearVelocity : Vector3.zero);
+                    s_ContactsNow[pair] = new PairRecord(bestOwn.collider, bestOther.collider, body, bestOther.body);
             }
             return v;
         }
@@ -526,8 +513,8 @@ namespace UnityEngine
                 if (s_Contacts.ContainsKey(now.Key))
                     continue;
                 PairRecord record = now.Value;
-                Send(record.a, record.bodyA, "OnCollisionEnter", new Collision(record.b, record.bodyB, record.velocityB - record.velocityA));
-                Send(record.b, record.bodyB, "OnCollisionEnter", new Collision(record.a, record.bodyA, record.velocityA - record.velocityB));
+                Send(record.a, record.bodyA, "OnCollisionEnter", new Collision(record.b));
+                Send(record.b, record.bodyB, "OnCollisionEnter", new Collision(record.a));
             }
             (s_Contacts, s_ContactsNow) = (s_ContactsNow, s_Contacts);
             s_ContactsNow.Clear();
@@ -575,7 +562,7 @@ namespace UnityEngine
                     ColliderPair pair = new ColliderPair(trigger.collider, other.collider);
                     if (s_Ignored.Count > 0 && s_Ignored.Contains(pair))
                         continue;
-                    s_TriggersNow[pair] = new PairRecord(trigger.collider, other.collider, trigger.body, other.body, Vector3.zero, Vector3.zero);
+                    s_TriggersNow[pair] = new PairRecord(trigger.collider, other.collider, trigger.body, other.body);
                 }
             }
             foreach (KeyValuePair<ColliderPair, PairRecord> now in s_TriggersNow)
@@ -657,16 +644,13 @@ namespace UnityEngine
         {
             internal readonly Collider a, b;
             internal readonly Rigidbody bodyA, bodyB;
-            internal readonly Vector3 velocityA, velocityB;
 
-            internal PairRecord(Collider a, Collider b, Rigidbody bodyA, Rigidbody bodyB, Vector3 velocityA, Vector3 velocityB)
+            internal PairRecord(Collider a, Collider b, Rigidbody bodyA, Rigidbody bodyB)
             {
                 this.a = a;
                 this.b = b;
                 this.bodyA = bodyA;
                 this.bodyB = bodyB;
-                this.velocityA = velocityA;
-                this.velocityB = velocityB;
             }
         }
 

@@ -89,14 +89,12 @@ namespace UnityEngine
 
         public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
         public void SetColor(string name, Color value) => colors[name] = value;
-        public bool HasProperty(string name) => colors.ContainsKey(name);
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
 
-        public bool isEmpty => colors.Count == 0;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default;
         public void Clear() => colors.Clear();
@@ -207,7 +205,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public Bounds bounds { get; set; }
-        public int vertexCount => positions.Length;
 
         // The arrays are copied on get and set, as in Unity.
         public Vector3[] vertices
@@ -323,11 +320,9 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
             this.depth = depth;
-            this.format = format;
         }
 
         public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
 
         public void Release() { }   // nothing is held on a GPU here
     }
@@ -482,7 +477,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
-            public Color startColor { get; set; }
             public float startLifetime { get => lifetime; set { lifetime = value; hasLifetime = true; } }
         }
     }

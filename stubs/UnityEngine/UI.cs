@@ -14,8 +14,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Delegate> calls = new List<Delegate>();
 
-        public void RemoveAllListeners() => calls.Clear();
-
         private protected void Add(Delegate call)
         {
             if (call != null) calls.Add(call);
