@@ -10,7 +10,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool allowMSAA { get; set; } = true;
         public CameraType cameraType { get; set; } = CameraType.Game;
@@ -20,7 +19,6 @@ namespace UnityEngine
         {
             if (other == null) return;
             fieldOfView = other.fieldOfView;
-            nearClipPlane = other.nearClipPlane;
             farClipPlane = other.farClipPlane;
             allowMSAA = other.allowMSAA;
             cameraType = other.cameraType;
@@ -70,16 +68,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
 
-        public Material(Shader shader) { this.shader = shader; }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            foreach (KeyValuePair<string, Color> pair in source.colors) colors[pair.Key] = pair.Value;
-        }
-
-        public Shader shader { get; set; }
+        public Material(Shader shader) { }
 
         public Color color
         {
@@ -110,7 +99,6 @@ namespace UnityEngine
     {
         private const int WholeRenderer = -1;
         private Material[] slots = Array.Empty<Material>();
-        private readonly HashSet<Material> instances = new HashSet<Material>();
         private readonly Dictionary<int, MaterialPropertyBlock> blocks = new Dictionary<int, MaterialPropertyBlock>();
 
         public bool enabled { get; set; } = true;
@@ -131,30 +119,6 @@ namespace UnityEngine
         {
             get => (Material[])slots.Clone();
             set => slots = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
-        }
-
-        // As in Unity, reading material(s) gives this renderer its own copies.
-        public Material material
-        {
-            get { OwnSlot(0); return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int index = 0; index < slots.Length; index++) OwnSlot(index);
-                return sharedMaterials;
-            }
-            set => sharedMaterials = value;
-        }
-
-        private void OwnSlot(int index)
-        {
-            if (index >= slots.Length || slots[index] == null || instances.Contains(slots[index])) return;
-            slots[index] = new Material(slots[index]) { name = slots[index].name + " (Instance)" };
-            instances.Add(slots[index]);
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, WholeRenderer);
@@ -180,20 +144,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        private Mesh instance;
-
         public Mesh sharedMesh { get; set; }
-
-        // As in Unity, reading mesh gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && sharedMesh != instance) sharedMesh = instance = sharedMesh.Copy();
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class Mesh : Object
@@ -277,34 +228,15 @@ namespace UnityEngine
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-
-        internal Mesh Copy()
-        {
-            var copy = new Mesh { name = name + " Instance", indexFormat = indexFormat };
-            copy.positions = (Vector3[])positions.Clone();
-            copy.directions = (Vector3[])directions.Clone();
-            copy.indices = (int[])indices.Clone();
-            for (int i = 0; i < uvChannels.Length; i++) copy.uvChannels[i] = (Vector2[])uvChannels[i]?.Clone();
-            copy.bounds = bounds;
-            return copy;
-        }
     }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
     public sealed class Texture2D : Texture
     {
         private static Texture2D white;
 
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
+        public Texture2D(int width, int height) { }
 
         public static Texture2D whiteTexture => white != null ? white : white = new Texture2D(4, 4) { name = "UnityWhite" };
 
@@ -315,14 +247,7 @@ namespace UnityEngine
 
     public sealed class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-        }
-
-        public int depth { get; set; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { }
 
         public void Release() { }   // nothing is held on a GPU here
     }
@@ -421,9 +346,7 @@ namespace UnityEngine
         }
 
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
         public void Clear() => deaths.Clear();
-        public void Emit(int count) => Add(count, startLifetime);
         public void Emit(EmitParams emitParams, int count) => Add(count, emitParams.hasLifetime ? emitParams.startLifetime : startLifetime);
 
         private void Add(int count, float lifetime)
@@ -450,7 +373,6 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace { get => system.simulationSpace; set => system.simulationSpace = value; }
             public int maxParticles { get => system.maxParticles; set => system.maxParticles = value; }
             public float gravityModifier { get => system.gravityModifier; set => system.gravityModifier = value; }
-            public float startLifetime { get => system.startLifetime; set => system.startLifetime = value; }
         }
 
         public struct EmissionModule
