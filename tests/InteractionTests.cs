@@ -55,7 +55,14 @@ public class InteractionTests : GameTest
         Assert.Null(interaction.HeldItem);
         Assert.True(item.Body.linearVelocity.z > 4.5f);
         Host.Run(1f);
-        Assert.True(item.transform.position.z > before + 2f);
+        float landed = item.transform.position.z;
+        Assert.True(landed > before + 2f);
+        // Friction in lunar gravity: about 1 m/s² of braking, so it rests some metres on and stays there.
+        Host.Run(5f);
+        float rest = item.transform.position.z;
+        Assert.InRange(rest - landed, 1f, 9f);
+        Host.Run(1f);
+        Assert.Equal(rest, item.transform.position.z, 3);
 
         var panel = new GameObject("Panel root");
         panel.SetActive(false);

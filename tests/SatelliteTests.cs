@@ -15,14 +15,15 @@ public class SatelliteTests : GameTest
     Rigidbody satellite;
     StoneRangeMemory memory;
 
-    /// <summary>The box 1.5 m ahead of the origin (+Z), the satellite on a ledge 8 m ahead, the memory
-    /// sign 1.5 m to the left (-X), a crate on a shelf 1.2 m to the right; the player at the given point.</summary>
+    /// <summary>The box 1.5 m ahead of the origin (+Z), the satellite 8 m ahead on a ledge that the third hit
+    /// pushes it off, the memory sign 1.5 m to the left (-X), a crate on a shelf 1.2 m to the right; the player
+    /// at the given point.</summary>
     void BuildRange(Vector3 playerAt)
     {
         Level.CreateGround(Vector3.zero, new Vector3(200f, 1f, 200f));
         var root = new GameObject("Stone range");
         root.SetActive(false);
-        Level.Block(root, "Ledge", new Vector3(0f, 0.75f, 8f), new Vector3(3f, 1.5f, 2f));
+        Level.Block(root, "Ledge", new Vector3(0f, 0.75f, 7.6f), new Vector3(3f, 1.5f, 2f));
         Interactable module = Level.Item(root, "Satellite", "Спутник", new Vector3(0f, 2f, 8f), Vector3.one);
         satellite = module.gameObject.AddComponent<Rigidbody>();
         satellite.isKinematic = true;

@@ -79,6 +79,8 @@ namespace UnityEngine
         // How far a fast body's sweep lets it reach into what it hits, so that the push-out sees the contact.
         private const float SweepSkin = 0.01f;
         private const int PushIterations = 8;
+        // Unity's default dynamic friction, for colliders without a physics material.
+        private const float Friction = 0.6f;
 
         private static readonly Vector3 DefaultGravity = new Vector3(0f, -9.81f, 0f);
 
@@ -367,7 +369,9 @@ namespace UnityEngine
                 transform.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, w / speed) * transform.rotation;
             foreach (int i in s_Own)
                 s_Entries[i].Refresh();
-            body.linearVelocity = PushOut(body, v);
+            // A body whose velocity a script set for this step (the player's controller) moves as the script says.
+            body.linearVelocity = PushOut(body, v, !body.velocitySet);
+            body.velocitySet = false;
             foreach (int i in s_Own)
                 s_Entries[i].Refresh();
         }
@@ -421,8 +425,8 @@ namespace UnityEngine
         // Pushes the body's solid colliders out of every other solid collider, one overlap at a time (face
         // contacts first, then the shallowest) and testing again after each push, so that a body resting on
         // a top face is not pushed sideways by the side faces at its edge; returns the velocity without its
-        // parts into the pushes.
-        private static Vector3 PushOut(Rigidbody body, Vector3 v)
+        // parts into the pushes and, with friction, slowed along the surfaces.
+        private static Vector3 PushOut(Rigidbody body, Vector3 v, bool friction)
         {
             for (int iteration = 0; iteration < PushIterations; iteration++)
             {
@@ -466,7 +470,13 @@ namespace UnityEngine
                     s_Entries[i].Shift(push);
                 float into = Vector3.Dot(v, bestNormal);
                 if (into < 0f)
+                {
                     v -= bestNormal * into;
+                    // Friction: the part along the surface loses at most Friction times the speed taken into it.
+                    float slide = v.magnitude;
+                    if (friction && slide > 0f)
+                        v -= v * (Mathf.Min(slide, -Friction * into) / slide);
+                }
                 ColliderPair pair = new ColliderPair(bestOwn.collider, bestOther.collider);
                 if (!s_ContactsNow.ContainsKey(pair))
                     s_ContactsNow[pair] = new PairRecord(bestOwn.collider, bestOther.collider, body, bestOther.body);

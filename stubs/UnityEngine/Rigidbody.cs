@@ -5,10 +5,11 @@ namespace UnityEngine
     {
         private float m_Mass = 1f;
         private Vector3 m_PendingVelocity;
+        private Vector3 m_LinearVelocity;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 linearVelocity { get; set; }
+        public Vector3 linearVelocity { get => m_LinearVelocity; set { m_LinearVelocity = value; velocitySet = true; } }
         public Vector3 angularVelocity { get; set; }
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
         public bool isKinematic { get; set; }
@@ -46,6 +47,9 @@ namespace UnityEngine
         public void WakeUp()
         {
         }
+
+        // Set with the velocity, cleared by the physics step.
+        internal bool velocitySet;
 
         internal Vector3 TakePendingVelocity()
         {
