@@ -12,11 +12,15 @@ using UnityEngine.SceneManagement;
 ///   look 90 0                   move the mouse until the view has turned that many degrees (right, up)
 ///   click                       click the left mouse button
 ///   wait 2                      run two seconds of frames
-/// After each line it prints the HUD texts that changed and the player's position.
+/// After each line it prints the HUD texts that changed, a cutscene's line over the screen, the pause menu
+/// showing or hiding, and the player's position.
 /// </summary>
 public static class Program
 {
     static SuitHUD hud;
+    static PauseMenu pauseMenu;
+    static string shownLine = "";
+    static bool shownPause;
     static readonly string[] shown = { "", "", "", "", "", "" };
     static readonly string[] labels = { "message", "action", "focus", "carried", "energy", "oxygen" };
 
@@ -28,6 +32,7 @@ public static class Program
         Host.Frame();
         hud = UnityEngine.Object.FindFirstObjectByType<SuitHUD>();
         var controller = hud.GetComponent<FirstPersonController>();
+        pauseMenu = hud.GetComponent<PauseMenu>();
         Step(1f);
         Report();
 
@@ -90,7 +95,8 @@ public static class Program
     static float Number(string[] words, int index, float fallback) =>
         words.Length > index && float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float value) ? value : fallback;
 
-    /// <summary>Runs frames for the given seconds (at least one), printing each HUD text when it changes.</summary>
+    /// <summary>Runs frames for the given seconds (at least one), printing each HUD text, the cutscene line and
+    /// the pause menu when they change.</summary>
     static void Step(float seconds)
     {
         float elapsed = 0f;
@@ -106,7 +112,26 @@ public static class Program
                 shown[i] = text;
                 if (i < 4) Console.WriteLine("  " + labels[i] + ": " + text);
             }
+            string line = CutsceneLine();
+            if (line != shownLine)
+            {
+                shownLine = line;
+                Console.WriteLine(("  line: " + line).TrimEnd());
+            }
+            if (pauseMenu.panel.activeSelf != shownPause)
+            {
+                shownPause = pauseMenu.panel.activeSelf;
+                Console.WriteLine("  pause menu: " + (shownPause ? "shown" : "hidden"));
+            }
         } while (elapsed < seconds - 1e-4f);
+    }
+
+    /// <summary>The line a cutscene shows over the screen through CutsceneMessageOverlay, or "" when none shows.</summary>
+    static string CutsceneLine()
+    {
+        foreach (var text in UnityEngine.Object.FindObjectsByType<TMPro.TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            if (text.name == "Текст реплики") return Regex.Replace(text.text, "<[^>]+>", "");
+        return "";
     }
 
     static void Report()
