@@ -49,6 +49,20 @@ public class BaseComputerTests : GameTest
         Tap(Key.E);
         Assert.Equal("Компьютер обесточен", player.GetComponent<PlayerInteraction>().Message);
         Assert.False(computer.IsBusy);
+
+        computer.SetPowered(true);
+        Host.Run(0.5f);
+        Tap(Key.E);
+        Host.Run(0.3f);
+        Assert.True(computer.IsBusy && !computer.IsOpen);
+        computer.StartCoroutine(computer.ShutDown());
+        Until(() =>
+        {
+            Assert.False(computer.computerCanvas.activeSelf || computer.IsOpen);
+            return !computer.IsBusy;
+        }, 2f);
+        Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Assert.True(Vector3.Distance(new Vector3(0f, 1.6f, 0f), camera.localPosition) < 1e-4f);
     }
 
     [Fact]

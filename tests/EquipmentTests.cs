@@ -69,11 +69,21 @@ public class EquipmentTests : GameTest
     [Fact]
     public void FlashlightTogglesDrainsDimsAndGoesOutAtZero()
     {
-        GameObject player = StandingPlayer();
-        var lamp = player.GetComponentInChildren<SuitFlashlight>();
+        Level.CreateGround(Vector3.zero, new Vector3(200f, 1f, 200f));
+        GameObject player = Level.CreatePlayer(Vector3.zero);
+        var lamp = player.GetComponentInChildren<SuitFlashlight>(true);
+        lamp.startOn = true;
+        player.SetActive(true);
+        Host.Run(0.5f);
         var light = lamp.GetComponent<Light>();
         var suit = player.GetComponent<SuitResources>();
+        Assert.True(lamp.IsOn);
+        Assert.True(light.enabled);
 
+        Tap(Key.T);
+        Assert.False(lamp.IsOn);
+        Assert.False(light.enabled);
+        suit.energy.Fill();
         Tap(Key.T);
         Assert.True(lamp.IsOn);
         Assert.True(light.enabled);

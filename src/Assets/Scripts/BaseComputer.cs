@@ -30,6 +30,7 @@ public sealed class BaseComputer : MonoBehaviour
     public UnityEvent onOpened = new UnityEvent();
     bool inputLocked;
     PlayerModeController.Session session;
+    Coroutine entering;
     Camera playerCamera;
     Vector3 originalLocalPosition;
     Quaternion originalRotation;
@@ -173,7 +174,7 @@ public sealed class BaseComputer : MonoBehaviour
         playerCamera = player.viewCamera;
         originalLocalPosition = playerCamera.transform.localPosition;
         originalRotation = playerCamera.transform.rotation;
-        StartCoroutine(Enter());
+        entering = StartCoroutine(Enter());
     }
 
     IEnumerator Enter()
@@ -224,7 +225,12 @@ public sealed class BaseComputer : MonoBehaviour
     {
         powered = false;
         inputLocked = true;
-        if (active) yield return Exit();
+        if (active)
+        {
+            // Подъезд камеры к экрану прерывается, иначе он снова открыл бы интерфейс после выхода.
+            StopCoroutine(entering);
+            yield return Exit();
+        }
         else inputLocked = false;
     }
 

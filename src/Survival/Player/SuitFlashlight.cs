@@ -65,7 +65,8 @@ public sealed class SuitFlashlight : MonoBehaviour
         if (suitResources == null)
             suitResources = GetComponentInParent<SuitResources>();
         ApplyLightSettings();
-        SetOn(startOn);
+        // В Awake isActiveAndEnabled ещё false, поэтому SetOn здесь погасил бы фонарь; лампу зажжёт OnEnable.
+        isOn = startOn && CurrentCharge > 0f;
         ScheduleFlicker();
         if (suitResources == null)
             Debug.LogWarning("Фонарю нужны общие ресурсы. На игроке нажми «Общие ресурсы и взаимодействие».", this);
