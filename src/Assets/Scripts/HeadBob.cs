@@ -158,8 +158,8 @@ public sealed class HeadBob : MonoBehaviour
         if (landingTime > 0f)
         {
             landingTime = Mathf.Max(0f, landingTime - Time.deltaTime);
-            float familyCurve = Mathf.Sin((1f - landingTime / Mathf.Max(0.1f, landingDuration)) * Mathf.PI);
-            landingOffset = -familyCurve * landingDepth * landingStrength;
+            float landingCurve = Mathf.Sin((1f - landingTime / Mathf.Max(0.1f, landingDuration)) * Mathf.PI);
+            landingOffset = -landingCurve * landingDepth * landingStrength;
         }
 
         targetCamera.transform.localPosition = restingPosition + offset + Vector3.up * (landingOffset + UpdateImpactShake());

@@ -70,7 +70,7 @@ public sealed class StoneMinigame : MonoBehaviour
     private readonly RaycastHit[] predictionHits = new RaycastHit[16];
 
     private PlayerInteraction player;
-    private PlayerModeController.Session cutscene;
+    private PlayerModeController.Session session;
     private Camera originalCamera;
     private Camera gameCamera;
     private bool active;
@@ -111,7 +111,7 @@ public sealed class StoneMinigame : MonoBehaviour
         if (actor.GetComponent<FirstPersonController>() == null || actor.GetComponent<Rigidbody>() == null ||
             actor.viewCamera == null || stoneModels == null || stoneModels.Length == 0)
             return;
-        if (!PlayerModeController.TryEnter(actor, this, PlayerMode.Minigame, out cutscene, true))
+        if (!PlayerModeController.TryEnter(actor, this, PlayerMode.Minigame, out session, true))
             return;
 
         player = actor;
@@ -250,8 +250,8 @@ public sealed class StoneMinigame : MonoBehaviour
         float fromCenter = (marker - zoneCenter) / Mathf.Max(0.001f, currentZoneWidth * 0.5f);
         float sideRange = fromCenter < 0f ? launchAngle - lowerAngle : upperAngle - launchAngle;
         float magnitude = Mathf.Abs(fromCenter);
-        float maintainedReserve = magnitude > 1f ? 0.6f + (magnitude - 1f) * 8f : 0f;
-        float offset = Mathf.Min(magnitude, 1f) * sideRange + maintainedReserve;
+        float missMargin = magnitude > 1f ? 0.6f + (magnitude - 1f) * 8f : 0f;
+        float offset = Mathf.Min(magnitude, 1f) * sideRange + missMargin;
         float angle = Mathf.Clamp(launchAngle + Mathf.Sign(fromCenter) * offset, 1f, 89f);
         if (magnitude > 1f)
         {
@@ -490,7 +490,7 @@ public sealed class StoneMinigame : MonoBehaviour
         if (panel != null) panel.SetActive(false);
         if (originalCamera != null) originalCamera.enabled = true;
         if (gameCamera != null) Destroy(gameCamera.gameObject);
-        cutscene.End();
+        session.End();
         if (complete && player != null)
             player.ShowMessage("Спутник упал в кратер");
     }
