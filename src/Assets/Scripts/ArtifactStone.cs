@@ -63,7 +63,7 @@ public sealed class ArtifactStone : MonoBehaviour
 
         // Камень отсоединяется от родителя и переносится в сцену игрока.
         transform.SetParent(null, true);
-        var scene = ((Component)actor).gameObject.scene;
+        var scene = actor.gameObject.scene;
         if (gameObject.scene != scene) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(gameObject, scene);
 
         if (announced) return;

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 // Restores base power: lamps and monitors flicker twice before settling,
@@ -28,7 +29,7 @@ public sealed class BasePowerSequence : MonoBehaviour
         // Monitors use a black material while off: switch all base
         // screens on before fading their own colored emission in.
         mission.SetBasePowerVisuals(true);
-        System.Collections.Generic.List<ScreenGlow> glowing = FindGlowingMaterials();
+        List<ScreenGlow> glowing = FindGlowingMaterials();
         MaterialPropertyBlock properties = new MaterialPropertyBlock();
 
         // Two flashes: lamps and monitors fade out gradually
@@ -77,10 +78,10 @@ public sealed class BasePowerSequence : MonoBehaviour
         public Color color;
     }
 
-    private System.Collections.Generic.List<ScreenGlow> FindGlowingMaterials()
+    private List<ScreenGlow> FindGlowingMaterials()
     {
-        System.Collections.Generic.List<ScreenGlow> result = new System.Collections.Generic.List<ScreenGlow>();
-        System.Collections.Generic.HashSet<Renderer> visited = new System.Collections.Generic.HashSet<Renderer>();
+        List<ScreenGlow> result = new List<ScreenGlow>();
+        HashSet<Renderer> visited = new HashSet<Renderer>();
         Transform[] objects = FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         foreach (Transform o in objects)
         {
@@ -102,7 +103,7 @@ public sealed class BasePowerSequence : MonoBehaviour
         return result;
     }
 
-    private void SetGlow(float amount, float[] brightness, System.Collections.Generic.List<ScreenGlow> glowing, MaterialPropertyBlock properties)
+    private void SetGlow(float amount, float[] brightness, List<ScreenGlow> glowing, MaterialPropertyBlock properties)
     {
         for (int index = 0; index < brightness.Length; index++)
         {

@@ -89,7 +89,7 @@ public sealed class GeneratorApproachHint : MonoBehaviour
         controller.originalFov = controller.view.fieldOfView;
         controller.overlay = new CutsceneMessageOverlay(actor);
         controller.DisableZones();
-        controller.StartCoroutine(controller.ShowSequence(actor));
+        controller.StartCoroutine(controller.ShowSequence());
     }
 
     void DisableZones()
@@ -101,7 +101,7 @@ public sealed class GeneratorApproachHint : MonoBehaviour
         }
     }
 
-    IEnumerator ShowSequence(PlayerInteraction actor)
+    IEnumerator ShowSequence()
     {
         try
         {

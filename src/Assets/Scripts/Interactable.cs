@@ -187,12 +187,10 @@ public sealed class Interactable : MonoBehaviour
                 if (pair.item == null || pair.player == null ||
                     !pair.item.enabled || !pair.player.enabled) continue;
 
-                Vector3 direction;
-                float distance;
                 if (Physics.ComputePenetration(pair.item, pair.item.transform.position,
                         pair.item.transform.rotation, pair.player,
                         pair.player.transform.position, pair.player.transform.rotation,
-                        out direction, out distance))
+                        out _, out _))
                 {
                     return;
                 }

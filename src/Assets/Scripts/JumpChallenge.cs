@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Serialization;
 
 [RequireComponent(typeof(BoxCollider))]
 /// <summary>Считает дальность следующего прыжка и сравнивает её с расстоянием до флага-рекорда.</summary>

@@ -1,6 +1,5 @@
 using System.Collections;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 /// <summary>Один раз разворачивает камеру к ориентиру и показывает подсказку с озвучкой.</summary>
 public sealed class LookAtHint : MonoBehaviour
@@ -85,7 +84,7 @@ public sealed class LookAtHint : MonoBehaviour
             if (voice != null) SoundManager.Play2D(voice, 1f, 0f);
             if (!string.IsNullOrWhiteSpace(message)) overlay?.Show(message);
 
-            float wait = voice != null ? Mathf.Max(new[] { 3f, holdTime, voice.length }) : Mathf.Max(3f, holdTime);
+            float wait = voice != null ? Mathf.Max(3f, holdTime, voice.length) : Mathf.Max(3f, holdTime);
             yield return new WaitForSeconds(wait);
             overlay?.Hide();
             yield return PlayerCutscene.ZoomFov(camera, originalFov, zoomTime);

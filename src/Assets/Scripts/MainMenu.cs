@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
-using UnityEngine.Serialization;
 using UnityEngine.Video;
 
 /// <summary>Главное меню: запускает миссию, играет музыку и воспроизводит видеофон.</summary>

@@ -85,7 +85,7 @@ public sealed class PackEquipment
         interaction.StartCoroutine(RemoveJumpPack());
     }
 
-    System.Collections.IEnumerator RemoveJumpPack()
+    IEnumerator RemoveJumpPack()
     {
         removingPack = true;
         interaction.NotifyPackUnequipped();

@@ -71,7 +71,7 @@ public sealed class FirstPersonController : MonoBehaviour
 
     void Awake()
     {
-        if (!TryGetComponent(out PlayerModeController modes))
+        if (!TryGetComponent(out PlayerModeController _))
             gameObject.AddComponent<PlayerModeController>();
         body = GetComponent<Rigidbody>();
         suitResources = GetComponent<SuitResources>();

@@ -85,7 +85,7 @@ public sealed class CaveMusic : MonoBehaviour
         if (dark) return;
         dark = true;
 
-        var lights = new System.Collections.Generic.List<Light>();
+        var lights = new List<Light>();
         var roots = gameObject.scene.GetRootGameObjects();
         foreach (GameObject r in roots)
         {
