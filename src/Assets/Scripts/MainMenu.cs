@@ -25,10 +25,10 @@ public sealed class MainMenu : MonoBehaviour
     [SerializeField] private RawImage videoImage;
     [SerializeField] private Image blackout;
     [SerializeField] private Button startButton;
-    [SerializeField, MinAttribute(0.1f)] private float fadeDuration = 0.65f;
+    [SerializeField, Min(0.1f)] private float fadeDuration = 0.65f;
     [Header("Музыка меню")]
     [SerializeField, InspectorName("Фоновая музыка")] private AudioClip menuMusic;
-    [SerializeField, RangeAttribute(0f, 1f), InspectorName("Громкость")] private float menuMusicVolume = 0.12f;
+    [SerializeField, Range(0f, 1f), InspectorName("Громкость")] private float menuMusicVolume = 0.12f;
     [SerializeField, InspectorName("Плавное появление (с)"), Min(0.1f)] private float musicFadeInTime = 2f;
     private AudioSource musicSource;
     private float musicLevel;

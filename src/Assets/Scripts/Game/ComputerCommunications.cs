@@ -16,7 +16,7 @@ public sealed class ComputerCommunications : MonoBehaviour
     [InspectorName("Разговор с экипажем")]
     public DialogueSequence crewDialogue;
     public GameObject connectionPanel, sourcesPanel;
-    [MinAttribute(.1f)] public float checkDuration = 2.4f;
+    [Min(.1f)] public float checkDuration = 2.4f;
 
     [Header("Диагностика")]
     public TMP_Text resultText, detailText, callButtonText;
