@@ -67,6 +67,7 @@ public sealed class StoneMinigame : MonoBehaviour
     [Min(0.1f)]
     public float fadeDuration = 0.7f;
     private const string Instructions = "Удерживайте ЛКМ и отпустите в зоне · Esc — выйти";
+    private const float SpawnDistance = 0.7f;
     private readonly RaycastHit[] predictionHits = new RaycastHit[16];
 
     private PlayerInteraction player;
@@ -223,10 +224,9 @@ public sealed class StoneMinigame : MonoBehaviour
         float horizontal = new Vector2(toTarget.x, toTarget.z).magnitude;
         launchAngle = Mathf.Clamp(Mathf.Atan2(toTarget.y, Mathf.Max(0.01f, horizontal)) * Mathf.Rad2Deg + 35f, 35f, 70f);
 
-        const float spawnDistance = 0.7f;
         float radians = launchAngle * Mathf.Deg2Rad;
-        float pathLength = Mathf.Max(0.01f, horizontal - spawnDistance * Mathf.Cos(radians));
-        float pathHeight = toTarget.y - spawnDistance * Mathf.Sin(radians);
+        float pathLength = Mathf.Max(0.01f, horizontal - SpawnDistance * Mathf.Cos(radians));
+        float pathHeight = toTarget.y - SpawnDistance * Mathf.Sin(radians);
         float shape = 2f * Mathf.Cos(radians) * Mathf.Cos(radians) * (pathLength * Mathf.Tan(radians) - pathHeight);
         launchSpeed = Mathf.Sqrt(1.62f * pathLength * pathLength / Mathf.Max(0.01f, shape));
 
@@ -295,7 +295,7 @@ public sealed class StoneMinigame : MonoBehaviour
         Vector3 horizontal = Vector3.ProjectOnPlane(TargetCenter() - gameCamera.transform.position, Vector3.up).normalized;
         float radians = degrees * Mathf.Deg2Rad;
         Vector3 direction = horizontal * Mathf.Cos(radians) + Vector3.up * Mathf.Sin(radians);
-        Vector3 start = gameCamera.transform.position + direction * 0.7f;
+        Vector3 start = gameCamera.transform.position + direction * SpawnDistance;
         Vector3 previous = start;
         for (float time = 0.1f; time <= flightLimit; time += 0.1f)
         {
@@ -338,7 +338,7 @@ public sealed class StoneMinigame : MonoBehaviour
         Vector3 meshSize = model.sharedMesh.bounds.size;
         float largestDimension = Mathf.Max(meshSize.x, meshSize.y, meshSize.z, 0.001f);
         stone.transform.localScale = Vector3.one * (0.2f / largestDimension);
-        stone.transform.position = gameCamera.transform.position + direction * 0.7f;
+        stone.transform.position = gameCamera.transform.position + direction * SpawnDistance;
         SphereCollider collider = stone.AddComponent<SphereCollider>();
         collider.radius = largestDimension * 0.45f;
         Rigidbody body = stone.AddComponent<Rigidbody>();
