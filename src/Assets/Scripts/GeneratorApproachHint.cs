@@ -105,33 +105,33 @@ public sealed class GeneratorApproachHint : MonoBehaviour
     {
         try
         {
-        yield return PlayerCutscene.TurnCamera(view, session.Controller, baseTarget, baseTurnTime);
+            yield return PlayerCutscene.TurnCamera(view, session.Controller, baseTarget, baseTurnTime);
 
-        ShowMessage(baseMessage, baseVoice);
-        yield return PlayerCutscene.ZoomFov(view, Mathf.Max(10f, originalFov - zoom), zoomTime);
-        yield return new WaitForSeconds(baseVoice != null ? Mathf.Max(baseHoldTime, baseVoice.length) : baseHoldTime);
-        HideMessage();
-        yield return new WaitForSeconds(0.35f);
-        ShowMessage(crewMessage, crewVoice);
-        yield return new WaitForSeconds(crewVoice != null ? Mathf.Max(crewMessageDuration, crewVoice.length) : crewMessageDuration);
-        HideMessage();
+            ShowMessage(baseMessage, baseVoice);
+            yield return PlayerCutscene.ZoomFov(view, Mathf.Max(10f, originalFov - zoom), zoomTime);
+            yield return new WaitForSeconds(baseVoice != null ? Mathf.Max(baseHoldTime, baseVoice.length) : baseHoldTime);
+            HideMessage();
+            yield return new WaitForSeconds(0.35f);
+            ShowMessage(crewMessage, crewVoice);
+            yield return new WaitForSeconds(crewVoice != null ? Mathf.Max(crewMessageDuration, crewVoice.length) : crewMessageDuration);
+            HideMessage();
 
-        yield return PlayerCutscene.TurnCamera(view, session.Controller, generatorTarget, generatorTurnTime);
-        ShowMessage(message, voice);
-        yield return PlayerCutscene.ZoomFov(
-            view,
-            Mathf.Max(10f, originalFov - zoom * generatorZoomMultiplier),
-            zoomTime);
+            yield return PlayerCutscene.TurnCamera(view, session.Controller, generatorTarget, generatorTurnTime);
+            ShowMessage(message, voice);
+            yield return PlayerCutscene.ZoomFov(
+                view,
+                Mathf.Max(10f, originalFov - zoom * generatorZoomMultiplier),
+                zoomTime);
 
-        float clipHold = Mathf.Max(generatorHoldTime, duration);
-        yield return new WaitForSeconds(voice != null ? Mathf.Max(clipHold, voice.length) : clipHold);
-        HideMessage();
-        yield return PlayerCutscene.ZoomFov(view, originalFov, zoomTime);
-        yield return PlayerCutscene.SyncLook(session.Controller, view.transform.rotation, true);
+            float clipHold = Mathf.Max(generatorHoldTime, duration);
+            yield return new WaitForSeconds(voice != null ? Mathf.Max(clipHold, voice.length) : clipHold);
+            HideMessage();
+            yield return PlayerCutscene.ZoomFov(view, originalFov, zoomTime);
+            yield return PlayerCutscene.SyncLook(session.Controller, view.transform.rotation, true);
         }
         finally
         {
-        Finish();
+            Finish();
         }
     }
 
